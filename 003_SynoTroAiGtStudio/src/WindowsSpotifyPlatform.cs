@@ -65,7 +65,7 @@ public sealed class WindowsSpotifyPlatform : ISpotifyPlatform
         {
             // Only processes whose image is the admitted path count, so a same-named executable
             // elsewhere is ignored. The start time joins the id because ids are reused.
-            using (process) try { if (process.MainModule?.FileName == admitted.Path && process.MainWindowHandle != 0) live.Add((process.Id, process.StartTime.ToUniversalTime().Ticks, process.MainWindowHandle)); } catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { }
+            using (process) try { if (process.MainModule?.FileName == admitted.Path && process.MainWindowHandle != IntPtr.Zero) live.Add((process.Id, process.StartTime.ToUniversalTime().Ticks, process.MainWindowHandle)); } catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { }
         }
         // Zero or several matching windows both return null, because an ambiguous target must not
         // be chosen.
@@ -91,7 +91,7 @@ public sealed class WindowsSpotifyPlatform : ISpotifyPlatform
         var startInfo = new ProcessStartInfo(admitted.Path) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(admitted.Path)! };
         using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("spotify_launch_failed"); return true;
     }, cancellation);
-    public Task<SpotifySnapshot?> InspectAsync(SpotifyInstallation installation, Func<bool> current, CancellationToken cancellation) => worker.RunAsync(work =>
+    public Task<SpotifySnapshot?> InspectAsync(SpotifyInstallation installation, Func<bool> current, CancellationToken cancellation) => worker.RunAsync<SpotifySnapshot?>(work =>
     {
         NativeExecution.RequireCurrent(current, work);
         if (Resolve() != installation) throw new InvalidOperationException("spotify_identity_changed");
@@ -115,10 +115,10 @@ public sealed class WindowsSpotifyPlatform : ISpotifyPlatform
             else if (element.TryGetCurrentPattern(RangeValuePattern.Pattern, out var rv)) value = ((RangeValuePattern)rv).Current.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             value = WindowsStudioAutomation.SafeName(value);
             if (value.Length > 2000 || (chars += value.Length) > 32768) throw new InvalidOperationException("spotify_tree_too_large");
-            var patterns = element.GetSupportedPatterns().Select(p => p.ProgrammaticName.Replace("PatternIdentifiers.Pattern", "", StringComparison.Ordinal)).Take(20).ToArray();
+            var patterns = element.GetSupportedPatterns().Select(p => p.ProgrammaticName.Replace("PatternIdentifiers.Pattern", "")).Take(20).ToArray();
             // The parent runtime id lets consumers rebuild the tree from the flat list, and the
             // root gets an empty parent.
-            var runtimeId = string.Join('.', element.GetRuntimeId()); controls.Add(new(rawId, info.ControlType.ProgrammaticName.Replace("ControlType.", "", StringComparison.Ordinal), raw, value, info.IsEnabled, info.IsOffscreen, patterns, runtimeId, parent));
+            var runtimeId = string.Join('.', element.GetRuntimeId()); controls.Add(new(rawId, info.ControlType.ProgrammaticName.Replace("ControlType.", ""), raw, value, info.IsEnabled, info.IsOffscreen, patterns, runtimeId, parent));
             for (var child = walker.GetFirstChild(element); child is not null; child = walker.GetNextSibling(child)) Walk(child, depth + 1, runtimeId);
         }
         Walk(root, 0);
@@ -154,7 +154,7 @@ public sealed class WindowsSpotifyPlatform : ISpotifyPlatform
         Find(root, 0); if (target is null) throw new InvalidOperationException("spotify_control_changed");
         // The target must still carry the same id, type and name as in the snapshot, and it must
         // be enabled and on screen.
-        var tinfo = target.Current; if (tinfo.AutomationId != expected.AutomationId || tinfo.ControlType.ProgrammaticName.Replace("ControlType.", "", StringComparison.Ordinal) != expected.ControlType || tinfo.Name != expected.Name || !tinfo.IsEnabled || tinfo.IsOffscreen || tinfo.IsPassword) throw new InvalidOperationException("spotify_control_changed");
+        var tinfo = target.Current; if (tinfo.AutomationId != expected.AutomationId || tinfo.ControlType.ProgrammaticName.Replace("ControlType.", "") != expected.ControlType || tinfo.Name != expected.Name || !tinfo.IsEnabled || tinfo.IsOffscreen || tinfo.IsPassword) throw new InvalidOperationException("spotify_control_changed");
         // The window is checked again after the tree walk, since the walk can take long enough for
         // the app to restart.
         if (!SameWindow(installation, snapshot)) throw new InvalidOperationException("spotify_window_changed");

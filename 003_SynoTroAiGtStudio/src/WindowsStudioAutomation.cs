@@ -198,9 +198,9 @@ public sealed class WindowsStudioAutomation
                     modal=true;
                 // Reduces identifiers such as "InvokePatternIdentifiers.Pattern" to "Invoke", the
                 // form later tested against selector.Pattern.
-                var patterns=element.GetSupportedPatterns().Select(p=>p.ProgrammaticName.Replace("PatternIdentifiers.Pattern","",StringComparison.Ordinal)).ToArray();
+                var patterns=element.GetSupportedPatterns().Select(p=>p.ProgrammaticName.Replace("PatternIdentifiers.Pattern","")).ToArray();
                 var runtimeId=string.Join('.',element.GetRuntimeId());var r=info.BoundingRectangle;
-                controls.Add(new StudioControl(id,info.ControlType.ProgrammaticName.Replace("ControlType.","",StringComparison.Ordinal),name,info.IsEnabled,info.IsOffscreen,patterns,runtimeId,parent,
+                controls.Add(new StudioControl(id,info.ControlType.ProgrammaticName.Replace("ControlType.",""),name,info.IsEnabled,info.IsOffscreen,patterns,runtimeId,parent,
                     r.Left,r.Top,r.Width,r.Height));
                 for (var child=walker.GetFirstChild(element);child is not null;child=walker.GetNextSibling(child))
                     Visit(child,depth+1,runtimeId);

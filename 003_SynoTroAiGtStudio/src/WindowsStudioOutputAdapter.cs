@@ -76,7 +76,7 @@ public sealed class WindowsStudioOutputAdapter : IStudioOutputAdapter
 
     public async Task<bool> FillAsync(StudioRole role, string value, CancellationToken cancellation)
     {
-        if (role is not (StudioRole.AuthorizationCode or StudioRole.SourceUrl))
+        if (role is not (StudioRole.AuthorizationCode or StudioRole.SourceValue))
         {
             throw new InvalidOperationException("invalid_source_action");
         }
@@ -86,12 +86,12 @@ public sealed class WindowsStudioOutputAdapter : IStudioOutputAdapter
     }
 
     /// <summary>
-    /// Checks the source URL field against url with verifyOnly set, so nothing is typed.
+    /// Checks the source URL field against url with readOnly set, so nothing is typed.
     /// </summary>
     public async Task<bool> MatchesAsync(string url, CancellationToken cancellation)
     {
         var snapshot = await Read(cancellation);
         return await automation.SourceControlAsync(installation, snapshot, profile,
-            StudioRole.SourceUrl, url, current, cancellation, verifyOnly: true);
+            StudioRole.SourceValue, url, current, cancellation, readOnly: true);
     }
 }

@@ -79,13 +79,13 @@ public sealed class WindowsStudioPlatform
             ?? throw new InvalidOperationException("studio_launch_failed");
     }
 
-    public (int Process, long StartTicks, IntPtr Handle)? Window(StudioInstallation admitted)
+    public (int ProcessId, long ProcessStarted, IntPtr WindowHandle)? Window(StudioInstallation admitted)
     {
         if (Resolve() != admitted)
         {
             return null;
         }
-        var windows = new List<(int Process, long StartTicks, IntPtr Handle)>();
+        var windows = new List<(int ProcessId, long ProcessStarted, IntPtr WindowHandle)>();
         // Processes are disposed each pass; ones that exit or deny module access while being read
         // are skipped.
         foreach (var process in Process.GetProcessesByName("TikTok LIVE Studio"))
@@ -94,7 +94,7 @@ public sealed class WindowsStudioPlatform
             {
                 try
                 {
-                    if (process.MainModule?.FileName == admitted.Path && process.MainWindowHandle != 0)
+                    if (process.MainModule?.FileName == admitted.Path && process.MainWindowHandle != IntPtr.Zero)
                     {
                         windows.Add((process.Id, process.StartTime.ToUniversalTime().Ticks,
                             process.MainWindowHandle));
