@@ -20,7 +20,7 @@ namespace SynoTro.Ai.Gt;
 
 internal sealed partial class MainForm : Form
 {
-    private sealed partial class SpotifyObserveDialog
+    private sealed partial class SpotifyQualificationScope
     {
         /// <summary>
         /// Runs as async void from a UI event, so any failure after the first await must be caught
@@ -37,26 +37,26 @@ internal sealed partial class MainForm : Form
             {
                 // The owner is re-checked after the await, since the form may have moved on while
                 // observing; a null snapshot or a stale owner leaves the stored profile untouched.
-                if (await observe() is not { } snapshot || !ownerGate()) return;
+                if (await SpInspect() is not { } snapshot || !Current()) return;
                 // The control is matched in the new snapshot on runtime id, automation id, name
                 // and type together. If nothing matches, index is -1 and is handed to the builder
                 // as is.
                 int index = Array.FindIndex(snapshot.Controls, c => c.RuntimeId == observed.RuntimeId && c.AutomationId == observed.AutomationId && c.Name == observed.Name && c.ControlType == observed.ControlType);
-                ownerFormSnapshot.spotifyProfile = builder.Observe(snapshot, index, semantic, attestation.Checked, ownerFormSnapshot.clock.Now, seconds.Checked ? 1000 : 1);
+                owner.spotifyProfile = builder.Observe(snapshot, index, semantic, attestation.Checked, owner.clock.Now, seconds.Checked ? 1000 : 1);
                 // The profile is stamped with the session and account it was built under, and its
                 // revision is bumped so older work tied to the previous profile can tell it is
                 // stale.
-                ownerFormSnapshot.spotifyProfileSession = session; ownerFormSnapshot.spotifyProfileAccount = account; ownerFormSnapshot.spotifyProfileRevision++;
+                owner.spotifyProfileSession = session; owner.spotifyProfileAccount = account; owner.spotifyProfileRevision++;
                 // Dropping the executor forces one to be rebuilt against the new profile instead
                 // of reusing bindings from the old one.
-                ownerFormSnapshot.spotifyExecutor = null;
-                ownerFormSnapshot.spotifyObservation = ownerFormSnapshot.spotifyProfile.Observe(snapshot, ownerFormSnapshot.clock.Now); ownerFormSnapshot.spotifyObservedAt = ownerFormSnapshot.clock.Now; ownerFormSnapshot.nextCapabilities = default;
-                status.Text = string.Join(", ", ownerFormSnapshot.spotifyProfile.Bindings.Select(b => b.Role)) + " · " + ownerFormSnapshot.L(ownerFormSnapshot.spotifyObservation.Qualified ? "qualified" : "notQualified");
+                owner.spotifyExecutor = null;
+                owner.spotifyObservation = owner.spotifyProfile.Observe(snapshot, owner.clock.Now); owner.spotifyObservedAt = owner.clock.Now; owner.nextCapabilities = default;
+                status.Text = string.Join(", ", owner.spotifyProfile.Bindings.Select(b => b.Role)) + " · " + owner.L(owner.spotifyObservation.Qualified ? "qualified" : "notQualified");
                 // Attestation is cleared after each successful observation, so it has to be
                 // confirmed again for the next one.
                 attestation.Checked = false;
             }
-            catch (Exception) { if (ownerGate()) status.Text = ownerFormSnapshot.PcText("selectionChanged"); }
+            catch (Exception) { if (Current()) status.Text = owner.PcText("selectionChanged"); }
             finally { if (!dialog.IsDisposed) select.Enabled = true; }
         }
     }
@@ -125,7 +125,7 @@ internal sealed partial class MainForm : Form
         /// cancellation does not leave an unobserved faulted task. Currency is checked again after
         /// the await because the credential may have changed meanwhile.
         /// </summary>
-        public async Task<JsonElement> BrowserApiAsync(string endpoint) { NativeExecution.RequireCurrent(current, cancellation); Task<JsonElement> request = owner.RequestAsync(HttpMethod.Get, endpoint, null, true); Task failureTail = request.ContinueWith(static t => t.Exception, TaskContinuationOptions.OnlyOnFaulted); _ = failureTail; var body = await request.WaitAsync(cancellation); NativeExecution.RequireCurrent(current, cancellation); return body; }
+        public async Task<JsonElement> BrowserApiAsync(string endpoint) { NativeExecution.RequireCurrent(current, cancellation); Task<JsonElement> request = owner.ApiAsync(HttpMethod.Get, endpoint, null, true); Task failureTail = request.ContinueWith(static t => t.Exception, TaskContinuationOptions.OnlyOnFaulted); _ = failureTail; var body = await request.WaitAsync(cancellation); NativeExecution.RequireCurrent(current, cancellation); return body; }
     }
     private sealed class TelemetryRequestState
     {
@@ -151,7 +151,7 @@ internal sealed partial class MainForm : Form
         public async Task<JsonElement> JsonRequestAsync(string endpoint, object body)
         {
             NativeExecution.RequireCurrent(Current, cancellation);
-            Task<JsonElement> request = owner.RequestAsync(HttpMethod.Post, endpoint, body);
+            Task<JsonElement> request = owner.ApiAsync(HttpMethod.Post, endpoint, body);
             Task failureTail = request.ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
             _ = failureTail;
             var result = await request.WaitAsync(cancellation);

@@ -15,8 +15,9 @@ namespace SynoTro.Ai.Gt;
 /// <summary>main window.</summary>
 internal sealed partial class MainForm : Form
 {
-    sealed class BindingHandshake
+    sealed class BindingHandshake : IDisposable
     {
+        public void Dispose() => deadline.Dispose();
         public Func<bool> current;
         public CancellationToken cancellation;
         public WebSocket connection;
@@ -160,7 +161,7 @@ internal sealed partial class MainForm : Form
                     async () =>
                     {
                         var bytes = JsonSerializer.SerializeToUtf8Bytes(frame, Json);
-                        await connection.SendAsync(bytes, WebSocketMessageType.Text, true, scope.Token);
+                        await connection.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, scope.Token);
                     }, scope.Token);
             }
         }

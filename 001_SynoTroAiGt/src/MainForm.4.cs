@@ -82,9 +82,9 @@ internal sealed partial class MainForm : Form
                 }
             }
             // Every 401 throws, whether or not the device was forgotten.
-            throw new HttpRequestException("device_unauthorized", null, response.StatusCode);
+            throw new HttpRequestException("device_unauthorized");
         }
-        if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests && SessionMatches())
+        if (response.StatusCode == (System.Net.HttpStatusCode)429 && SessionMatches())
         {
             var retryHeader = response.Headers.RetryAfter;
             // Retry-After may be a delta or a date; a missing header means 30 seconds. A date 10
@@ -101,7 +101,7 @@ internal sealed partial class MainForm : Form
             {
                 Notice(document.RootElement.TryGetProperty("error", out var error) ? error.GetString() ?? "request_failed" : "request_failed");
             }
-            throw new HttpRequestException("request_failed", null, response.StatusCode);
+            throw new HttpRequestException("request_failed");
         }
         // Clone because the document is disposed on return.
         return document.RootElement.Clone();
@@ -174,7 +174,7 @@ internal sealed partial class MainForm : Form
                 }
                 else if (action.Action == "studio_inspect")
                 {
-                    outcome = await InspectPcStudioAsync(Current, cancellation);
+                    outcome = await InspectPcStudioAsync(action, Current, cancellation);
                 }
                 else if (action.Action == "appeal_prepare")
                 {
