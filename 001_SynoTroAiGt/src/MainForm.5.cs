@@ -220,7 +220,6 @@ internal sealed partial class MainForm
         {
             connection.Dispose();
             connecting = false;
-            Notice("pc_offline");
             return;
         }
         var previous = socket;
