@@ -72,7 +72,7 @@ public class SpotifyTests
     }
 
     /// <summary>A platform whose Spotify window answers each effect as the real app would, or not at all.</summary>
-    private sealed class Platform(bool installed, bool effective) : ISpotifyPlatform
+    internal sealed class Platform(bool installed, bool effective) : ISpotifyPlatform
     {
         private SpotifySnapshot window = Snapshot("", "Play", "Song");
         public Task<SpotifyInstallation?> ResolveAsync(Func<bool> current, CancellationToken cancellation) =>
