@@ -227,7 +227,8 @@ internal sealed partial class MainForm
         connecting = false;
         previous?.Dispose();
         try { await ReceiveAsync(connection); }
-        catch (Exception error) when (error is WebSocketException or OperationCanceledException or IOException or JsonException or ObjectDisposedException) { }
+        catch (Exception error) when (error is WebSocketException or OperationCanceledException or IOException or ObjectDisposedException) { }
+        if (connection.State == WebSocketState.Open) connection.Abort();
         if (ReferenceEquals(socket, connection))
         {
             gate.Disconnect();
@@ -251,8 +252,13 @@ internal sealed partial class MainForm
                 count += received.Count;
             } while (!received.EndOfMessage);
             if (received.MessageType == WebSocketMessageType.Close) return;
-            using var document = JsonDocument.Parse(new ReadOnlyMemory<byte>(buffer, 0, count));
-            Dispatch(document.RootElement.Clone());
+            // A frame that does not parse or lacks a field is dropped; the connection goes on.
+            try
+            {
+                using var document = JsonDocument.Parse(new ReadOnlyMemory<byte>(buffer, 0, count));
+                Dispatch(document.RootElement.Clone());
+            }
+            catch (Exception error) when (error is JsonException or KeyNotFoundException or InvalidOperationException or FormatException) { }
         }
     }
 

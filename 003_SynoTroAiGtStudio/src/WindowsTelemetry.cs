@@ -38,7 +38,7 @@ public sealed class WindowsTelemetry : IPcTelemetryProvider, IDisposable
     /// <summary>
     /// Native error 5 is access denied; missing DLLs or entry points count as unsupported.
     /// </summary>
-    private static string Failure(Exception error) => error switch
+    internal static string Failure(Exception error) => error switch
     {
         UnauthorizedAccessException or System.ComponentModel.Win32Exception { NativeErrorCode: 5 }
             => "access_denied",

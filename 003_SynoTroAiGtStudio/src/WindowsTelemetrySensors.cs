@@ -14,17 +14,10 @@ internal sealed class WindowsTelemetrySensors : IDisposable
 {
     private PerformanceCounter[]? engines;
 
-    private static string Failure(Exception error) => error switch
-    {
-        DllNotFoundException or EntryPointNotFoundException or PlatformNotSupportedException => "unsupported",
-        UnauthorizedAccessException or Win32Exception { NativeErrorCode: 5 } => "access_denied",
-        _ => "sensor_error"
-    };
-
     private static T Part<T>(Func<T> read, Func<string, T> failed)
     {
         try { return read(); }
-        catch (Exception error) when (error is SystemException) { return failed(Failure(error)); }
+        catch (Exception error) when (error is SystemException) { return failed(WindowsTelemetry.Failure(error)); }
     }
 
     public RawCpu Cpu()
