@@ -128,7 +128,7 @@ api.Map("pc/socket", async (HttpContext context) =>
     if (!context.WebSockets.IsWebSocketRequest) { await Error("websocket_expected").ExecuteAsync(context); return; }
     using var socket = await context.WebSockets.AcceptWebSocketAsync();
     var connection = new Connection(socket, device!, Guid.NewGuid(), ++device!.Epoch);
-    lock (state) state.Connections[device.Account] = connection;
+    lock (state) state.Current = connection;
     await connection.SendAsync(connection.Lease("hello"));
     var buffer = new byte[1 << 20];
     try
@@ -151,7 +151,7 @@ api.Map("pc/socket", async (HttpContext context) =>
             await socket.CloseAsync(WebSocketCloseStatus.PolicyViolation, "device_revoked", default);
     }
     catch (Exception error) when (error is WebSocketException or OperationCanceledException) { }
-    finally { lock (state) if (state.Connections.GetValueOrDefault(device.Account) == connection) state.Connections.Remove(device.Account); }
+    finally { lock (state) if (state.Current == connection) state.Current = null; }
 });
 
 // What a person would do on the service's website.
@@ -268,14 +268,14 @@ sealed class Service
 {
     public readonly Dictionary<Guid, Pairing> Pairings = [];
     public readonly Dictionary<string, Device> Devices = [];
-    public readonly Dictionary<string, Connection> Connections = [];
+    /// <summary>The connected device: the stand-in serves one PC at a time, the one that connected last.</summary>
+    public Connection? Current;
     public readonly Dictionary<string, string> OutputTokens = [];
     public readonly Dictionary<string, Binding> Bindings = [];
     public readonly HashSet<string> Live = [];
     public readonly List<JsonNode?> Frames = [];
 
-    /// <summary>The connected device; the stand-in serves one PC at a time.</summary>
-    public Connection? Single() { lock (this) return Connections.Values.LastOrDefault(); }
+    public Connection? Single() { lock (this) return Current; }
 
     public static string Random(int bytes) =>
         Convert.ToBase64String(RandomNumberGenerator.GetBytes(bytes)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
