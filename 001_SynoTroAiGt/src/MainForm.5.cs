@@ -163,7 +163,8 @@ internal sealed partial class MainForm
                 if (live.TryGetProperty("live", out var value) && value.ValueKind == JsonValueKind.True) Notice("live");
             }
         }
-        catch (Exception error) when (error is HttpRequestException or IOException or JsonException or OperationCanceledException or InvalidOperationException) { }
+        catch (Exception error) when (error is HttpRequestException or IOException or JsonException or OperationCanceledException
+                                          or InvalidOperationException or WebSocketException or ObjectDisposedException) { }
         finally { ticking = false; }
     }
 
@@ -452,7 +453,8 @@ internal sealed partial class MainForm
             Process.Start(new ProcessStartInfo(file) { UseShellExecute = true })?.Dispose();
             Notice("update_started");
         }
-        catch (Exception error) when (error is HttpRequestException or IOException or OperationCanceledException or System.ComponentModel.Win32Exception or UriFormatException)
+        catch (Exception error) when (error is HttpRequestException or IOException or OperationCanceledException or System.ComponentModel.Win32Exception
+                                          or UriFormatException or InvalidOperationException)
         {
             if (session.Current()) Notice("update_failed");
         }

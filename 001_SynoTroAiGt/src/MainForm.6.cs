@@ -262,7 +262,8 @@ internal sealed partial class MainForm
     {
         string url;
         try { url = (await ApiAsync(HttpMethod.Get, "output/source")).GetProperty("url").GetString() ?? ""; }
-        catch (Exception error) when (error is HttpRequestException or IOException or JsonException or OperationCanceledException or InvalidOperationException) { return; }
+        catch (Exception error) when (error is HttpRequestException or IOException or JsonException or OperationCanceledException or InvalidOperationException
+                                         or KeyNotFoundException) { return; }
         if (!url.StartsWith(ServiceOrigin + "/atmolive/assistant/output.html#token=gto_", StringComparison.Ordinal)) { Notice("request_failed"); return; }
         var dialog = new Form { Text = L("sourceTitle"), Width = 640, Height = 260 };
         var layout = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown };

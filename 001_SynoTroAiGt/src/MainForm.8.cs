@@ -60,9 +60,10 @@ internal sealed partial class MainForm
             tabs.SelectedIndex = 1;
         }
         catch (OperationCanceledException) { }
-        catch (Exception error) when (error is IOException or HttpRequestException or InvalidOperationException or TimeoutException or JsonException)
+        catch (Exception error) when (error is IOException or HttpRequestException or InvalidOperationException or TimeoutException or JsonException
+                                          or KeyNotFoundException)
         {
-            if (guide.Current()) ReportConnectionGuide(error is HttpRequestException ? "guide_failed" : error.Message);
+            if (guide.Current()) ReportConnectionGuide(error is HttpRequestException or KeyNotFoundException or JsonException ? "guide_failed" : error.Message);
         }
         finally
         {
