@@ -16,7 +16,7 @@ namespace SynoTro.Ai.Gt;
 internal sealed partial class MainForm
 {
     internal const string ServiceOrigin = "https://www.atmoelite.com";
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     /// <summary>The service, or the origin SYNOTRO_API names instead (a stand-in on this machine).</summary>
     internal static string Api => (Environment.GetEnvironmentVariable("SYNOTRO_API") is { Length: > 0 } origin
         ? origin.TrimEnd('/') : ServiceOrigin) + "/atmolive/api/";

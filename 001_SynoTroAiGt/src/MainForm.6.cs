@@ -73,8 +73,8 @@ internal sealed partial class MainForm
             verify.Enabled = false;
             try
             {
-                var resolved = await platformWorker.RunAsync(_ => (studioPlatform ??= new WindowsStudioPlatform()).Resolve(), lifetime.Token);
-                if (scope.Current()) scope.status.Text = resolved is null ? L("identityMissing") : $"{resolved.Publisher} · {resolved.Version}";
+                var resolved = await ResolveStudioInstallationAsync(scope.Current, lifetime.Token);
+                scope.status.Text = resolved is null ? L("identityMissing") : $"{resolved.Publisher} · {resolved.Version}";
             }
             catch (OperationCanceledException) { }
             finally { if (!verify.IsDisposed) verify.Enabled = true; }

@@ -315,7 +315,7 @@ internal static class NativeCredentialFailure
 /// </summary>
 internal static class NativeIntegrationClient
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static JsonSerializerOptions Json => MainForm.Json;
 
     public static async Task<BrowserBinding> BindAsync(HttpClient http, string secret, BrowserBindingRequest request,
         Func<string, CancellationToken, Task<bool>> attest, Func<DateTimeOffset> now, CancellationToken cancellation)
