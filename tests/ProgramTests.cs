@@ -77,6 +77,7 @@ public class ProgramTests(StandIn service) : IClassFixture<StandIn>
     {
         using var app = await service.Connected();
         await service.Post("stub/revoke", new { accountId = app.Settings.Gate.AccountId });
+        await App.Until(() => app.Status == app.Text("pc_offline"));
         await app.CallAsync("StopAndReconcileAsync");
         Assert.Equal("", app.Settings.DeviceSecret);
         Assert.Contains("\"DeviceSecret\": \"\"", File.ReadAllText(Path.Combine(app.Home, "SynoTroAiGt", "settings.json")));

@@ -128,8 +128,10 @@ api.Map("pc/socket", async (HttpContext context) =>
     if (!context.WebSockets.IsWebSocketRequest) { await Error("websocket_expected").ExecuteAsync(context); return; }
     using var socket = await context.WebSockets.AcceptWebSocketAsync();
     var connection = new Connection(socket, device!, Guid.NewGuid(), ++device!.Epoch);
-    lock (state) state.Current = connection;
+    lock (state) { state.Current = connection; state.Open.Add(connection); }
     await connection.SendAsync(connection.Lease("hello"));
+    using var renewal = new CancellationTokenSource();
+    _ = RenewAsync(connection, renewal.Token);
     var buffer = new byte[1 << 20];
     try
     {
@@ -151,8 +153,25 @@ api.Map("pc/socket", async (HttpContext context) =>
             await socket.CloseAsync(WebSocketCloseStatus.PolicyViolation, "device_revoked", default);
     }
     catch (Exception error) when (error is WebSocketException or OperationCanceledException) { }
-    finally { lock (state) if (state.Current == connection) state.Current = null; }
+    finally
+    {
+        renewal.Cancel();
+        lock (state) { state.Open.Remove(connection); if (state.Current == connection) state.Current = null; }
+    }
 });
+
+// Renews the lease of a connected PC (same epoch and revision) before it runs out, while its socket is open.
+async Task RenewAsync(Connection connection, CancellationToken closed)
+{
+    using var timer = new PeriodicTimer(TimeSpan.FromSeconds(Connection.LeaseSeconds / 2));
+    try
+    {
+        while (await timer.WaitForNextTickAsync(closed) && !connection.Device.Revoked)
+            await connection.SendAsync(connection.Lease("lease"));
+    }
+    catch (Exception error) when (error is WebSocketException or OperationCanceledException or ObjectDisposedException
+        or InvalidOperationException) { }
+}
 
 // What a person would do on the service's website.
 var stub = api.MapGroup("stub");
@@ -172,12 +191,16 @@ stub.MapPost("approve", async (HttpRequest request) =>
 stub.MapPost("revoke", async (HttpRequest request) =>
 {
     var account = (await Body(request))["accountId"]?.GetValue<string>();
+    List<Device> devices;
+    List<Connection> closing;
     lock (state)
     {
-        var devices = state.Devices.Values.Where(d => d.Account == account).ToList();
+        devices = state.Devices.Values.Where(d => d.Account == account).ToList();
         devices.ForEach(d => d.Revoked = true);
-        return Results.Json(new { revoked = devices.Count }, json);
+        closing = state.Open.Where(c => c.Device.Revoked).ToList();
     }
+    foreach (var connection in closing) await connection.CloseAsync("device_revoked");
+    return Results.Json(new { revoked = devices.Count }, json);
 });
 stub.MapPost("command", async (HttpRequest request) =>
 {
@@ -253,13 +276,24 @@ sealed class Connection(WebSocket socket, Device device, Guid session, long epoc
     public JsonObject Lease(string type) => new()
     {
         ["type"] = type, ["accountId"] = device.Account, ["sessionId"] = session, ["epoch"] = epoch,
-        ["revision"] = device.Revision, ["leaseSeconds"] = 60
+        ["revision"] = device.Revision, ["leaseSeconds"] = LeaseSeconds
     };
+
+    public const int LeaseSeconds = 60;
 
     public async Task SendAsync(JsonObject frame)
     {
         await sending.WaitAsync();
         try { await socket.SendAsync(Encoding.UTF8.GetBytes(frame.ToJsonString()), WebSocketMessageType.Text, true, default); }
+        finally { sending.Release(); }
+    }
+
+    /// <summary>Closes the socket from this side at once; the receive loop ends when the PC answers or goes.</summary>
+    public async Task CloseAsync(string reason)
+    {
+        await sending.WaitAsync();
+        try { await socket.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, reason, default); }
+        catch (Exception error) when (error is WebSocketException or ObjectDisposedException or InvalidOperationException) { }
         finally { sending.Release(); }
     }
 }
@@ -270,6 +304,7 @@ sealed class Service
     public readonly Dictionary<string, Device> Devices = [];
     /// <summary>The connected device: the stand-in serves one PC at a time, the one that connected last.</summary>
     public Connection? Current;
+    public readonly HashSet<Connection> Open = [];
     public readonly Dictionary<string, string> OutputTokens = [];
     public readonly Dictionary<string, Binding> Bindings = [];
     public readonly HashSet<string> Live = [];
