@@ -150,7 +150,7 @@ api.Map("pc/socket", async (HttpContext context) =>
             lock (state) state.Frames.Add(frame);
         }
         if (socket.State == WebSocketState.Open)
-            await socket.CloseAsync(WebSocketCloseStatus.PolicyViolation, "device_revoked", default);
+            await connection.CloseAsync("device_revoked");
     }
     catch (Exception error) when (error is WebSocketException or OperationCanceledException) { }
     finally
