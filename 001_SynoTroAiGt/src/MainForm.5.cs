@@ -103,7 +103,7 @@ internal sealed partial class MainForm
     }
 
     internal string L(string key) => LiveOpsText.Get(settings.Locale, key);
-    internal string PcText(string key) => LiveOpsText.Get(settings.Locale, key);
+    internal string PcText(string key) => L(key);
     private void Notice(string code) { if (!IsDisposed) status.Text = L(code); }
     private void Save() => settings.Save();
 
