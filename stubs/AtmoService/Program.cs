@@ -55,8 +55,11 @@ api.MapPost("pair/status", async (HttpRequest request) =>
     }
 });
 
-api.MapGet("live/status", (HttpRequest request) => Refused(Authorized(request))
-    ?? Results.Json(new { live = state.Live.Contains(Authorized(request)!.Account) }, json));
+api.MapGet("live/status", (HttpRequest request) =>
+{
+    var device = Authorized(request);
+    return Refused(device) ?? Results.Json(new { live = state.Live.Contains(device!.Account) }, json);
+});
 
 api.MapPost("media/stop", async (HttpRequest request) =>
 {
@@ -243,8 +246,8 @@ stub.MapPost("live", async (HttpRequest request) =>
     {
         var account = body["accountId"]?.GetValue<string>() ?? "";
         if (body["live"]?.GetValue<bool>() == true) state.Live.Add(account); else state.Live.Remove(account);
+        return Results.Json(new { live = state.Live.Contains(account) }, json);
     }
-    return Results.Json(new { live = state.Live.Contains(body["accountId"]?.GetValue<string>() ?? "") }, json);
 });
 stub.MapGet("frames", () => { lock (state) return Results.Json(state.Frames.ToArray(), json); });
 
