@@ -251,11 +251,11 @@ public sealed class WindowsStudioAutomation
         },cancellationToken);
     private async Task<T> RunAsync<T>(Func<CancellationToken,T> action,CancellationToken cancellationToken)
     {
-        // Cancellation passes through unchanged. Every other SystemException, including those
-        // thrown with specific codes in the bodies, surfaces as studio_uia_unavailable, so callers
-        // only ever see that one code for UI Automation failures.
+        // Cancellation and the codes thrown in the bodies pass through unchanged. Every other
+        // SystemException surfaces as studio_uia_unavailable, with the original as its inner
+        // exception.
         try { return await worker.RunAsync(action,cancellationToken).ConfigureAwait(false); }
-        catch (Exception error) when (error is not OperationCanceledException and SystemException)
-        { throw new InvalidOperationException("studio_uia_unavailable"); }
+        catch (Exception error) when (error is not OperationCanceledException and SystemException && error.GetType()!=typeof(InvalidOperationException))
+        { throw new InvalidOperationException("studio_uia_unavailable",error); }
     }
 }
